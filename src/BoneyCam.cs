@@ -14,6 +14,8 @@ using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.Universal;
 using Object = UnityEngine.Object;
+[assembly: MelonInfo(typeof(BoneyCam.Mod), "BoneyCam", "0.4.31", "Sam Rivers")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
 namespace BoneyCam {
    public sealed class Mod : MelonMod { internal static Mod Instance; internal Settings S; internal Blood Blood; internal SoundEffects Sounds; internal BoneBreaking Bones; internal ParticleWounds WoundParticles; ChestCamera bodycam; bool menuReady; float nextMenu, nextError;
       public static event Action<Vector3, Vector3, Color> DropletEmitted;

@@ -8,7 +8,12 @@ namespace BoneyCam;
 /// </summary>
 internal static partial class RecordedBreaks
 {
-    private static readonly string[] Pcm;
+    // ---- BEGIN GENERATED BREAK DATA ----
+    private static readonly string[] Pcm = {
+        "AAAAAA==",
+        "AAAAAA==",
+    };
+    // ---- END GENERATED BREAK DATA ----
 
     internal static int Count => Pcm.Length;
 
