@@ -7,21 +7,21 @@ namespace BoneyCam.Tests;
 // One test a job (JOBS.md), each run through the example host as a player would.
 public class JobTests
 {
-    internal const string Blood = "menu BoneyCam/Blood & Appearance/", Legacy = "menu BoneyCam/Legacy Blood/", Spray = "menu BoneyCam/Gunshot Exit Spray/",
+    internal const string Appearance = "menu BoneyCam/Blood & Appearance/", Legacy = "menu BoneyCam/Legacy Blood/", Spray = "menu BoneyCam/Gunshot Exit Spray/",
         Bones = "menu BoneyCam/Breakable Bones/", Sound = "menu BoneyCam/Sound Effects/", UseLegacy = Legacy + "Use Legacy Blood (mesh)";
 
     [Fact]
     public void J1_LoadsSavesAndReadsSettingsBack()
     {
         using var first = new Host();
-        first.Send(Blood + "Drops per second=8");
+        first.Send(Appearance + "Drops per second=8");
         var log = first.Quit();
         Assert.Contains("Loaded BoneyCam 0.4.31 by Sam Rivers", log);
         Assert.Contains("[BoneyCam] BoneyCam 0.4.31", log);
         Assert.Contains("RestoreFiveDropRateApplied = true", first.Preferences);
 
         using var second = new Host(first.UserData);
-        second.Send(Blood + "Drops per second");
+        second.Send(Appearance + "Drops per second");
         Assert.Contains("menu Drops per second = 8", second.Quit());
     }
 
@@ -29,14 +29,14 @@ public class JobTests
     public void J2_MenuControlsSaveAndResetPutsDefaultsBack()
     {
         using var host = new Host();
-        host.Status(Blood + "Blood enabled=off", Legacy + "Maximum wounds=7", "menu BoneyCam/Bodycam/Field of view=70");
+        host.Status(Appearance + "Blood enabled=off", Legacy + "Maximum wounds=7", "menu BoneyCam/Bodycam/Field of view=70");
         Assert.Contains("BloodEnabled = false", host.Preferences);
         Assert.Contains("MaxWounds = 7", host.Preferences);
         Assert.Contains("BodycamFov = 70", host.Preferences);
-        host.Status(Blood + "Reset all settings to defaults");
+        host.Status(Appearance + "Reset all settings to defaults");
         Assert.Contains("BloodEnabled = true", host.Preferences);
         Assert.Contains("MaxWounds = 32", host.Preferences);
-        host.Send(Blood + "Blood enabled", Legacy + "Maximum wounds", "menu BoneyCam/Bodycam/Field of view");
+        host.Send(Appearance + "Blood enabled", Legacy + "Maximum wounds", "menu BoneyCam/Bodycam/Field of view");
         var log = host.Quit();
         Assert.Contains("menu Blood enabled = on", log);
         Assert.Contains("menu Maximum wounds = 32", log);
@@ -47,7 +47,7 @@ public class JobTests
     public void J3_AWoundDripsAtTheRateUntilItsDurationEnds()
     {
         using var host = new Host();
-        var one = host.Status(Spray + "Exit spray enabled=off", Blood + "Bleed duration (seconds)=6", "shoot chest", "wait 1");
+        var one = host.Status(Spray + "Exit spray enabled=off", Appearance + "Bleed duration (seconds)=6", "shoot chest", "wait 1");
         Assert.InRange(one.Particles, 4, 6); // 5 drops a second
         var ended = host.Status("wait 7");
         Assert.Equal(ended.Particles, host.Status("wait 2").Particles);
@@ -64,7 +64,7 @@ public class JobTests
         var legacy = host.Status(UseLegacy, "wait 1");
         Assert.Equal(0, legacy.Particles);
         Assert.True(legacy.Droplets > 0 || legacy.Stains.Count > 0);
-        var back = host.Status(Blood + "Use Particle Blood", "wait 1");
+        var back = host.Status(Appearance + "Use Particle Blood", "wait 1");
         Assert.True(back.Particles > 0);
     }
 
@@ -72,8 +72,8 @@ public class JobTests
     public void J5_LegacyDropsLeaveStainsThatGrowDryAndFade()
     {
         using var host = new Host();
-        var early = host.Status(UseLegacy, Spray + "Exit spray enabled=off", Blood + "Bleed duration (seconds)=2",
-            Blood + "Blood drying time (seconds)=5", Legacy + "Stain lifetime (seconds)=10", "shoot chest", "wait 1");
+        var early = host.Status(UseLegacy, Spray + "Exit spray enabled=off", Appearance + "Bleed duration (seconds)=2",
+            Appearance + "Blood drying time (seconds)=5", Legacy + "Stain lifetime (seconds)=10", "shoot chest", "wait 1");
         var pool = early.Stains.MaxBy(s => s.Size);
         Assert.Equal("Floor", pool.Surface);
         Assert.Equal(0f, pool.Y, 2);
@@ -115,7 +115,7 @@ public class JobTests
     {
         using var host = new Host();
         Assert.Equal(0, host.Status("shoot chest").Impacts);
-        Assert.Equal(1, host.Status(Blood + "Suppress vanilla blood impacts=off", "shoot chest").Impacts);
+        Assert.Equal(1, host.Status(Appearance + "Suppress vanilla blood impacts=off", "shoot chest").Impacts);
     }
 
     [Fact]
