@@ -93,7 +93,7 @@ public class RuleTests
         Assert.Equal(1f, BloodPalette.Fallback("SLZ.BONELAB.Content.SurfaceDataCard.ZapperGreen", fallback).g, 4);
         Assert.Equal(0.03773582f, BloodPalette.Fallback("SLZ.Backlot.SurfaceDataCard.Hydraulic", fallback).r, 5);
 
-        var mixed = BloodPalette.Mix(Color.red, 3f, Color.blue, 1f);
+        var mixed = BloodPalette.Mix(Color.red, 3f, new Color(0f, 0f, 1f), 1f);
         Assert.Equal((0.75f, 0.25f), (mixed.r, mixed.b));
     }
 

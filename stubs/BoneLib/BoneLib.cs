@@ -23,18 +23,16 @@ namespace BoneLib.BoneMenu
 {
     public class Page
     {
-        public Page(string name, Color color, int maxElements = 0) { Name = name; Color = color; MaxElements = maxElements; }
+        public Page(string name, Color color) { Name = name; Color = color; }
         public static Page Root { get; set; }
         public string Name { get; set; }
         public Color Color { get; set; }
-        public int MaxElements { get; set; }
-        public Page Parent { get; private set; }
         public List<Element> Elements { get; } = new();
         public List<Page> Pages { get; } = new();
 
         public Page CreatePage(string name, Color color, int maxElements = 0, bool createLink = true)
         {
-            var page = new Page(name, color, maxElements) { Parent = this };
+            var page = new Page(name, color);
             Pages.Add(page);
             return page;
         }

@@ -81,9 +81,6 @@ namespace MelonLoader
             }
         }
 
-        // Forgets every category, so the next CreateCategory reads the file again (lets a host simulate a restart in one process).
-        public static void Unload() { lock (categories) categories.Clear(); }
-
         internal static Dictionary<string, List<KeyValuePair<string, string>>> ReadFile() => ReadFile(out _);
 
         internal static Dictionary<string, List<KeyValuePair<string, string>>> ReadFile(out List<string> order)
@@ -152,7 +149,6 @@ namespace MelonLoader
                 null => "",
                 bool b => b ? "true" : "false",
                 float f => f.ToString("R", CultureInfo.InvariantCulture),
-                double d => d.ToString("R", CultureInfo.InvariantCulture),
                 _ => Convert.ToString(value, CultureInfo.InvariantCulture),
             };
         }
@@ -165,13 +161,6 @@ namespace MelonLoader
             if (type == typeof(bool)) { if (bool.TryParse(text, out var b)) parsed = b; }
             else if (type == typeof(int)) { if (int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out var i)) parsed = i; }
             else if (type == typeof(float)) { if (float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var f)) parsed = f; }
-            else if (type == typeof(string)) parsed = text;
-            else if (type.IsEnum) { if (Enum.TryParse(type, text, true, out var e)) parsed = e; }
-            else
-            {
-                try { parsed = Convert.ChangeType(text, type, CultureInfo.InvariantCulture); }
-                catch (Exception) { }
-            }
             if (parsed == null) return false;
             value = (T)parsed;
             return true;

@@ -47,7 +47,6 @@ namespace UnityEngine
             all.Add(this);
         }
         public GameObject gameObject => this;
-        public bool activeSelf => active;
         public bool activeInHierarchy => this && active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => active = value;
         public T AddComponent<T>() where T : Component, new()
@@ -117,7 +116,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     public class MonoBehaviour : Behaviour { }
@@ -130,8 +128,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get => parentTransform; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public void SetParent(Transform value, bool worldPositionStays = true)
         {
             Vector3 p = position; Quaternion r = rotation;
@@ -154,7 +150,6 @@ namespace UnityEngine
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
-        public Vector3 lossyScale => parentTransform == null ? localScale : Vector3.Scale(parentTransform.lossyScale, localScale);
         public Matrix4x4 localToWorldMatrix
         {
             get
@@ -169,8 +164,6 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 p) => worldToLocalMatrix.MultiplyPoint3x4(p);
         public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 InverseTransformVector(Vector3 v) => worldToLocalMatrix.MultiplyVector(v);
-        public Vector3 TransformDirection(Vector3 v) => rotation * v;
-        public Vector3 InverseTransformDirection(Vector3 v) => Quaternion.Inverse(rotation) * v;
         public Transform Find(string childName) => children.FirstOrDefault(c => c.name == childName);
     }
 

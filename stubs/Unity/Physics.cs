@@ -15,17 +15,12 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; set; }
-        public Rigidbody rigidbody => collider ? collider.attachedRigidbody : null;
-        public Transform transform => collider ? collider.transform : null;
     }
 
     public struct Bounds
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size => extents * 2f;
-        public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public class Collider : Component
@@ -122,7 +117,6 @@ namespace UnityEngine
         public Rigidbody connectedBody { get; set; }
         public Vector3 anchor { get; set; }
         public Vector3 currentTorque { get; set; }
-        public Vector3 currentForce { get; set; }
     }
 
     public class ConfigurableJoint : Joint

@@ -50,7 +50,6 @@ namespace UnityEngine
         public static Texture2D whiteTexture { get; } = Make(Color.white);
         static Texture2D Make(Color c) { var t = new Texture2D(1, 1, TextureFormat.RGBA32, false); t.SetPixel(0, 0, c); return t; }
         public void SetPixel(int x, int y, Color color) => pixels[y * width + x] = color;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
@@ -79,7 +78,6 @@ namespace UnityEngine
         public void SetFloat(string property, float value) => values[property] = value;
         public void SetTexture(string property, Texture value) => values[property] = value;
         public Color GetColor(string property) => values.TryGetValue(property, out var c) ? (Color)c : default;
-        public float GetFloat(string property) => values.TryGetValue(property, out var f) ? (float)f : 0f;
     }
 
     public class Mesh : Object
