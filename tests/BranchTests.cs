@@ -10,7 +10,7 @@ public class BranchTests
 {
     const string NoSpray = Spray + "Exit spray enabled=off";
 
-    static int Particles(params string[] commands) => new Host().Status(commands).Particles;
+    static int Particles(params string[] commands) => Host.Once(commands).Particles;
 
     [Fact]
     public void LegacyPreferencesAreMigratedOnce()
@@ -23,6 +23,7 @@ public class BranchTests
         Assert.Contains("NosebleedsEnabled = false", host.Preferences);
         Assert.Contains("DropsPerSecond = 5", host.Preferences);
         Assert.Contains("StainLifetimeSeconds = 300", host.Preferences);
+        Directory.Delete(folder, true);
     }
 
     [Fact]
@@ -57,8 +58,8 @@ public class BranchTests
     public void StainsTakeTheNpcColourOnlyWhenAsked()
     {
         string[] Shot(string colours) => new[] { UseLegacy, NoSpray, Appearance + "Use NPC blood colours=" + colours, "shoot chest", "wait 1.5" };
-        Assert.True(new Host().Status(Shot("on")).Stains.Max(s => s.Red) > 0.38f);
-        Assert.True(new Host().Status(Shot("off")).Stains.Max(s => s.Red) < 0.31f);
+        Assert.True(Host.Once(Shot("on")).Stains.Max(s => s.Red) > 0.38f);
+        Assert.True(Host.Once(Shot("off")).Stains.Max(s => s.Red) < 0.31f);
     }
 
     [Fact]
@@ -92,7 +93,7 @@ public class BranchTests
     [Fact]
     public void VanillaImpactsStayWhileBloodIsOff()
     {
-        Assert.Equal(1, new Host().Status(Appearance + "Blood enabled=off", "shoot chest").Impacts);
+        Assert.Equal(1, Host.Once(Appearance + "Blood enabled=off", "shoot chest").Impacts);
     }
 
     [Fact]
@@ -114,30 +115,30 @@ public class BranchTests
     public void LegacyDropletAndStainCapsHold()
     {
         var rain = Enumerable.Range(0, 30).Select(i => $"droplet {i % 6 - 2.5f} 2.9 {i / 6 * 0.5f - 3} 0 0 0").ToArray();
-        Assert.Equal(16, new Host().Status(rain.Prepend(Legacy + "Maximum droplets=16").Prepend(UseLegacy).ToArray()).Droplets);
-        var stains = new Host().Status(rain.Prepend(Legacy + "Maximum surface stains=20").Prepend(Appearance + "Scattered splash droplets=off").Prepend(UseLegacy).Append("wait 2").ToArray());
+        Assert.Equal(16, Host.Once(rain.Prepend(Legacy + "Maximum droplets=16").Prepend(UseLegacy).ToArray()).Droplets);
+        var stains = Host.Once(rain.Prepend(Legacy + "Maximum surface stains=20").Prepend(Appearance + "Scattered splash droplets=off").Prepend(UseLegacy).Append("wait 2").ToArray());
         Assert.Equal(20, stains.Stains.Count);
     }
 
     [Fact]
     public void DripSoundsNeedTheSettingAndANearbyLanding()
     {
-        Assert.Null(new Host().Status(UseLegacy, Sound + "Blood impact sounds=off", "droplet 0 1 0.5 0 0 0", "wait 1").Voice("Blood impact 0"));
-        Assert.Null(new Host().Status(UseLegacy, "droplet 9 1 9 0 0 0", "wait 1").Voice("Blood impact 0"));
-        Assert.NotNull(new Host().Status(UseLegacy, "droplet 0 1 0.5 0 0 0", "wait 1").Voice("Blood impact 0"));
+        Assert.Null(Host.Once(UseLegacy, Sound + "Blood impact sounds=off", "droplet 0 1 0.5 0 0 0", "wait 1").Voice("Blood impact 0"));
+        Assert.Null(Host.Once(UseLegacy, "droplet 9 1 9 0 0 0", "wait 1").Voice("Blood impact 0"));
+        Assert.NotNull(Host.Once(UseLegacy, "droplet 0 1 0.5 0 0 0", "wait 1").Voice("Blood impact 0"));
     }
 
     [Fact]
     public void OnlyNearbyExplosionsRingWhileRingingIsOn()
     {
-        Assert.Equal(1f, new Host().Status("explode 20 grenade", "wait 0.1").Listener);
-        Assert.Equal(1f, new Host().Status(Sound + "Explosion ringing=off", "explode 3 grenade", "wait 0.1").Listener);
+        Assert.Equal(1f, Host.Once("explode 20 grenade", "wait 0.1").Listener);
+        Assert.Equal(1f, Host.Once(Sound + "Explosion ringing=off", "explode 3 grenade", "wait 0.1").Listener);
     }
 
     [Fact]
     public void BluntBreaksNeedTheFeaturesAndEnoughDamage()
     {
-        string Forearm(params string[] commands) => new Host().Status(commands.Append("wait 0.1").ToArray()).Joints["forearm"];
+        string Forearm(params string[] commands) => Host.Once(commands.Append("wait 0.1").ToArray()).Joints["forearm"];
         Assert.Equal("Limited/Limited/Limited", Forearm(Bones + "NPC breakable bones=on", "hit forearm blunt 20"));
         Assert.Equal("Limited/Limited/Limited", Forearm("hit forearm blunt 30"));
         Assert.Equal("Limited/Limited/Limited", Forearm(Bones + "NPC breakable bones=on", Bones + "Blunt impact limb breaks=off", "hit forearm blunt 30"));
@@ -147,10 +148,10 @@ public class BranchTests
     public void TwistsBreakOnlyPastTheStrainAndTheNeckOnlyWhenFast()
     {
         const string On = Bones + "NPC breakable bones=on";
-        Assert.Equal("Limited/Limited/Limited", new Host().Status(On, "grab upperarm forearm", "wait 0.5", "twist 30 1", "wait 1.5").Joints["forearm"]);
-        Assert.True(new Host().Status(On, "grab chest head", "wait 0.5", "twist 90 2", "wait 2.5").Alive);
-        Assert.Equal("Limited/Limited/Limited", new Host().Status(On, "grab hips chest", "wait 0.5", "twist 120 1", "wait 1.5").Joints["chest"]);
-        var spine = new Host().Status(On, Bones + "Spine injury paralysis=on", "grab hips chest", "wait 0.5", "twist 120 1", "wait 1.5");
+        Assert.Equal("Limited/Limited/Limited", Host.Once(On, "grab upperarm forearm", "wait 0.5", "twist 30 1", "wait 1.5").Joints["forearm"]);
+        Assert.True(Host.Once(On, "grab chest head", "wait 0.5", "twist 90 2", "wait 2.5").Alive);
+        Assert.Equal("Limited/Limited/Limited", Host.Once(On, "grab hips chest", "wait 0.5", "twist 120 1", "wait 1.5").Joints["chest"]);
+        var spine = Host.Once(On, Bones + "Spine injury paralysis=on", "grab hips chest", "wait 0.5", "twist 120 1", "wait 1.5");
         Assert.Equal("Free/Free/Free", spine.Joints["chest"]);
         Assert.Equal(0f, spine.Weights["head"]);
     }

@@ -14,9 +14,11 @@ internal sealed class Host : IDisposable
     readonly Process process;
     readonly List<string> lines = new();
     internal readonly string UserData;
+    readonly bool ownsUserData;
 
     internal Host(string userData = null)
     {
+        ownsUserData = userData == null;
         UserData = userData ?? Directory.CreateTempSubdirectory("boneycam").FullName;
         var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
         foreach (var arg in new[] { Path.Combine(AppContext.BaseDirectory, "BoneyCam.Example.dll"), "--userdata", UserData }) start.ArgumentList.Add(arg);
@@ -62,13 +64,19 @@ internal sealed class Host : IDisposable
         return Log;
     }
 
-    public void Dispose() { if (!process.HasExited) process.Kill(); }
+    public void Dispose()
+    {
+        if (!process.HasExited) { process.Kill(); process.WaitForExit(); }
+        if (ownsUserData) Directory.Delete(UserData, true);
+    }
 
-    internal static string Run(params string[] commands)
+    // A fresh game for one status.
+    internal static Status Once(params string[] commands)
     {
         using var host = new Host();
-        host.Send(commands);
-        return host.Quit();
+        var status = host.Status(commands);
+        host.Quit();
+        return status;
     }
 }
 

@@ -107,7 +107,7 @@ public class JobTests
     {
         using var host = new Host();
         Assert.True(host.Status("headbutt 5", "wait 1").Particles > 0);
-        Assert.Equal(0, new Host().Status("headbutt 1", "wait 1").Particles);
+        Assert.Equal(0, Host.Once("headbutt 1", "wait 1").Particles);
     }
 
     [Fact]
