@@ -66,39 +66,31 @@ namespace BoneLib.BoneMenu
         public void Invoke() => Callback?.Invoke();
     }
 
-    public class BoolElement : Element
+    // A control holding a value; Set does what a player's press does: the value within its bounds, then the callback.
+    public class ValueElement<T> : Element where T : IComparable<T>
     {
-        public BoolElement(string name, Color color, bool value, Action<bool> callback) : base(name, color) { Value = value; Callback = callback; }
-        public bool Value { get; set; }
-        public Action<bool> Callback { get; set; }
-        public void Set(bool value) { Value = value; Callback?.Invoke(Value); }
+        public ValueElement(string name, Color color, T value, T min, T max, Action<T> callback) : base(name, color)
+        {
+            Value = value; MinValue = min; MaxValue = max; Callback = callback;
+        }
+        public T Value { get; set; }
+        public T MinValue { get; }
+        public T MaxValue { get; }
+        public Action<T> Callback { get; }
+        public void Set(T value)
+        {
+            Value = value.CompareTo(MinValue) < 0 ? MinValue : value.CompareTo(MaxValue) > 0 ? MaxValue : value;
+            Callback?.Invoke(Value);
+        }
     }
 
-    public class FloatElement : Element
+    public class BoolElement(string name, Color color, bool value, Action<bool> callback) : ValueElement<bool>(name, color, value, false, true, callback);
+    public class FloatElement : ValueElement<float>
     {
-        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color)
-        {
-            Value = value; Increment = increment; MinValue = min; MaxValue = max; Callback = callback;
-        }
-        public float Value { get; set; }
-        public float Increment { get; set; }
-        public float MinValue { get; set; }
-        public float MaxValue { get; set; }
-        public Action<float> Callback { get; set; }
-        public void Set(float value) { Value = Math.Clamp(value, MinValue, MaxValue); Callback?.Invoke(Value); }
+        public FloatElement(string name, Color color, float value, float increment, float min, float max, Action<float> callback) : base(name, color, value, min, max, callback) { }
     }
-
-    public class IntElement : Element
+    public class IntElement : ValueElement<int>
     {
-        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : base(name, color)
-        {
-            Value = value; Increment = increment; MinValue = min; MaxValue = max; Callback = callback;
-        }
-        public int Value { get; set; }
-        public int Increment { get; set; }
-        public int MinValue { get; set; }
-        public int MaxValue { get; set; }
-        public Action<int> Callback { get; set; }
-        public void Set(int value) { Value = Math.Clamp(value, MinValue, MaxValue); Callback?.Invoke(Value); }
+        public IntElement(string name, Color color, int value, int increment, int min, int max, Action<int> callback) : base(name, color, value, min, max, callback) { }
     }
 }
