@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace MelonLoader
@@ -74,14 +75,12 @@ namespace MelonLoader
             lock (categories)
             {
                 if (categories.TryGetValue(identifier, out var existing)) return existing;
-                var sections = ReadFile();
+                var sections = ReadFile(out _);
                 var category = new MelonPreferences_Category(identifier, sections.TryGetValue(identifier, out var saved) ? saved : new List<KeyValuePair<string, string>>());
                 categories.Add(identifier, category);
                 return category;
             }
         }
-
-        internal static Dictionary<string, List<KeyValuePair<string, string>>> ReadFile() => ReadFile(out _);
 
         internal static Dictionary<string, List<KeyValuePair<string, string>>> ReadFile(out List<string> order)
         {
@@ -196,11 +195,8 @@ namespace MelonLoader
             lock (entries)
             {
                 foreach (var entry in entries) lines.Add(new KeyValuePair<string, string>(entry.Identifier, entry.Format()));
-                // Keep values saved in the file whose entries this run has not created (yet).
-                var onDisk = MelonPreferences.ReadFile();
-                if (onDisk.TryGetValue(Identifier, out var fileLines))
-                    foreach (var pair in fileLines)
-                        if (!entries.Exists(e => e.Identifier == pair.Key) && !lines.Exists(l => l.Key == pair.Key)) lines.Add(pair);
+                // Keep values read from the file whose entries this run has not created (yet).
+                lines.AddRange(saved.Where(p => !entries.Exists(e => e.Identifier == p.Key)));
             }
             MelonPreferences.WriteSection(Identifier, lines);
             if (printmsg) new MelonLogger.Instance("MelonPreferences").Msg($"Saved {Identifier} to {MelonPreferences.FilePath}");
