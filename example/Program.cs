@@ -131,7 +131,6 @@ static class Program
         Time.unscaledTime += FrameTime;
         Time.deltaTime = Time.unscaledDeltaTime = FrameTime;
         Time.fixedDeltaTime = FixedTime;
-        Time.frameCount++;
         for (accumulator += FrameTime; accumulator >= FixedTime - 1e-5f; accumulator -= FixedTime)
         {
             level.Step(FixedTime);

@@ -17,7 +17,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         public Il2CppStructArray(T[] values) => items = (T[])values.Clone();
         public int Length => items.Length;
         public T this[int index] { get => items[index]; set => items[index] = value; }
-        public T[] ToArray() => (T[])items.Clone();
     }
 }
 

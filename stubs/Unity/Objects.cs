@@ -146,7 +146,7 @@ namespace UnityEngine
             get => parentTransform == null ? localRotation : parentTransform.rotation * localRotation;
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 eulerAngles => rotation.eulerAngles;
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
@@ -174,6 +174,5 @@ namespace UnityEngine
         public static float deltaTime { get; set; } = 1f / 60f;
         public static float unscaledDeltaTime { get; set; } = 1f / 60f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static int frameCount { get; set; }
     }
 }

@@ -146,13 +146,6 @@ namespace UnityEngine
             return count;
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var hits = RaycastAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction);
-            hitInfo = hits.FirstOrDefault();
-            return hits.Length > 0;
-        }
-
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var ray = new Ray(origin, direction);
