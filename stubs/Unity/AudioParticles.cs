@@ -57,11 +57,8 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        int maximum = 1000, count;
-        ParticleSystemSimulationSpace space;
-        float gravity, bounce = 1f, dampen, lifetimeLoss;
-        bool collides, emits = true, playOnStart = true, playing;
-        ParticleSystemCollisionType collisionType;
+        int count;
+        bool playing;
 
         internal override void OnAdded() => gameObject.AddComponent<ParticleSystemRenderer>();
         public int particleCount => count;
@@ -69,10 +66,11 @@ namespace UnityEngine
         public void Play() => playing = true;
         public void Stop() => playing = false;
         public void Clear() => count = 0;
-        public void Emit(EmitParams emitParams, int emitCount) => count = Math.Min(maximum, count + Math.Max(0, emitCount));
-        public MainModule main => new(this);
-        public CollisionModule collision => new(this);
-        public EmissionModule emission => new(this);
+        public void Emit(EmitParams emitParams, int emitCount) => count = Math.Min(main.maxParticles, count + Math.Max(0, emitCount));
+        // Classes rather than Unity's view structs: a copy the mod writes to still reaches this system.
+        public MainModule main { get; } = new();
+        public CollisionModule collision { get; } = new();
+        public EmissionModule emission { get; } = new();
 
         public struct EmitParams
         {
@@ -83,32 +81,26 @@ namespace UnityEngine
             public float startLifetime { get; set; }
         }
 
-        public readonly struct MainModule
+        public class MainModule
         {
-            readonly ParticleSystem s;
-            internal MainModule(ParticleSystem system) => s = system;
-            public int maxParticles { get => s.maximum; set => s.maximum = value; }
-            public ParticleSystemSimulationSpace simulationSpace { get => s.space; set => s.space = value; }
-            public float gravityModifier { get => s.gravity; set => s.gravity = value; }
-            public bool playOnAwake { get => s.playOnStart; set => s.playOnStart = value; }
+            public int maxParticles { get; set; } = 1000;
+            public ParticleSystemSimulationSpace simulationSpace { get; set; }
+            public float gravityModifier { get; set; }
+            public bool playOnAwake { get; set; } = true;
         }
 
-        public readonly struct CollisionModule
+        public class CollisionModule
         {
-            readonly ParticleSystem s;
-            internal CollisionModule(ParticleSystem system) => s = system;
-            public bool enabled { get => s.collides; set => s.collides = value; }
-            public ParticleSystemCollisionType type { get => s.collisionType; set => s.collisionType = value; }
-            public float bounce { get => s.bounce; set => s.bounce = value; }
-            public float dampen { get => s.dampen; set => s.dampen = value; }
-            public float lifetimeLoss { get => s.lifetimeLoss; set => s.lifetimeLoss = value; }
+            public bool enabled { get; set; }
+            public ParticleSystemCollisionType type { get; set; }
+            public float bounce { get; set; } = 1f;
+            public float dampen { get; set; }
+            public float lifetimeLoss { get; set; }
         }
 
-        public readonly struct EmissionModule
+        public class EmissionModule
         {
-            readonly ParticleSystem s;
-            internal EmissionModule(ParticleSystem system) => s = system;
-            public bool enabled { get => s.emits; set => s.emits = value; }
+            public bool enabled { get; set; } = true;
         }
     }
 
