@@ -36,7 +36,6 @@ static class Program
         status                             what you see and hear
         quit                               the game closes (also at end of input)
         """;
-    static bool patched;
     static MelonMod mod;
     static Level level;
     static float accumulator;
@@ -55,8 +54,7 @@ static class Program
         var info = assembly.GetCustomAttribute<MelonInfoAttribute>();
         mod = (MelonMod)Activator.CreateInstance(info.SystemType);
         Console.WriteLine($"Loaded {info.Name} {info.Version} by {info.Author}");
-        if (!patched) mod.HarmonyInstance.PatchAll(assembly);
-        patched = true;
+        mod.HarmonyInstance.PatchAll(assembly);
         Mod.DropletEmitted += (_, _, _) => announced++;
         level = new Level();
         Page.Root = new Page("Root", Color.white);
