@@ -59,8 +59,8 @@ internal sealed class Host : IDisposable
     {
         Send("quit");
         process.StandardInput.Close();
-        process.WaitForExit(60000);
-        process.WaitForExit();
+        // The second wait drains the output handler; skipped on a timeout, so a hung host fails instead of blocking.
+        if (process.WaitForExit(60000)) process.WaitForExit();
         return Log;
     }
 

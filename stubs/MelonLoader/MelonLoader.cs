@@ -45,16 +45,8 @@ namespace MelonLoader
 
     public static class MelonLogger
     {
-        static readonly object gate = new();
-        public static event Action<string> Logged;
-
-        static void Write(string name, string text, bool warning)
-        {
-            var line = $"[{DateTime.Now:HH:mm:ss.fff}] [{name}] {(warning ? "[WARNING] " : "")}{text}";
-            Action<string> handler;
-            lock (gate) { Console.WriteLine(line); handler = Logged; }
-            handler?.Invoke(line);
-        }
+        static void Write(string name, string text, bool warning) =>
+            Console.WriteLine($"[{DateTime.Now:HH:mm:ss.fff}] [{name}] {(warning ? "[WARNING] " : "")}{text}");
 
         public class Instance
         {

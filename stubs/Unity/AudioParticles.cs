@@ -58,13 +58,10 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         int count;
-        bool playing;
 
         internal override void OnAdded() => gameObject.AddComponent<ParticleSystemRenderer>();
         public int particleCount => count;
-        public bool isPlaying => playing;
-        public void Play() => playing = true;
-        public void Stop() => playing = false;
+        public void Play() { }
         public void Clear() => count = 0;
         public void Emit(EmitParams emitParams, int emitCount) => count = Math.Min(main.maxParticles, count + Math.Max(0, emitCount));
         // Classes rather than Unity's view structs: a copy the mod writes to still reaches this system.
