@@ -49,6 +49,10 @@ sealed class Level
         Box("Floor", null, new(0, -0.5f, 0), new(20, 1, 20));
         Box("Ceiling", null, new(0, 3.5f, 0), new(20, 1, 20));
         Box("Wall", null, new(0, 1.5f, 3.45f), new(10, 3, 0.5f));
+        var gun = Box("Gun", null, new(-1, 0.05f, 1), new(0.06f, 0.1f, 0.3f)).gameObject;
+        gun.AddComponent<Rigidbody>();
+        gun.AddComponent<Gun>();
+        gun.AddComponent<InteractableHost>();
         Child("Spectator Camera", null, new(0, 1.7f, -1)).AddComponent<Camera>().stereoEnabled = false;
         Local = MakeRig("Player", Vector3.zero, 0);
         Remote = MakeRig("Remote Player", new(1.5f, 0, 1.5f), 180);

@@ -112,6 +112,17 @@ public class BranchTests
     }
 
     [Fact]
+    public void GunsAndPropsTakeSmallStampsThatNeverPool()
+    {
+        var onGun = Enumerable.Repeat("droplet -1 0.6 1 0 0 0", 6);
+        var status = Host.Once(onGun.Prepend(UseLegacy).Concat(new[] { "droplet -1 0.6 -1 0 0 0", "droplet -1 0.6 -1 0 0 0", "wait 1" }).ToArray());
+        var gun = status.Stains.Where(s => s.Surface == "Gun").ToList();
+        Assert.NotEmpty(gun);
+        Assert.All(gun, s => Assert.True(s.Size < 0.03f, $"stamp {s.Size}"));
+        Assert.Contains(status.Stains, s => s.Surface == "Floor" && s.Size > 4 * gun.Max(g => g.Size));
+    }
+
+    [Fact]
     public void LegacyDropletAndStainCapsHold()
     {
         var rain = Enumerable.Range(0, 30).Select(i => $"droplet {i % 6 - 2.5f} 2.9 {i / 6 * 0.5f - 3} 0 0 0").ToArray();
