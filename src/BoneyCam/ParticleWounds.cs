@@ -7,6 +7,7 @@ internal sealed class ParticleWounds(Mod mod) {
   private const int MaxParticles = 1_000_000;
   private ParticleSystem system;
   private ParticleSystemRenderer particleRenderer;
+  private Material material;
   private Settings S => mod.S;
 
   internal bool Enabled { get; private set; } = true;
@@ -59,9 +60,11 @@ internal sealed class ParticleWounds(Mod mod) {
     collision.dampen = 1f;
     collision.lifetimeLoss = 0f;
     particleRenderer = go.GetComponent<ParticleSystemRenderer>();
-    particleRenderer.sharedMaterial = new Material(shader) {
+    // The material survives scene unloads; only the particle object is rebuilt.
+    if (!material) material = new Material(shader) {
       name = "BoneyCam particle blood", hideFlags = HideFlags.DontUnloadUnusedAsset, enableInstancing = true,
     };
+    particleRenderer.sharedMaterial = material;
     particleRenderer.enableGPUInstancing = true;
     particleRenderer.enabled = S.Drips.Value;
     system.Play();
