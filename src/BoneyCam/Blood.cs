@@ -217,13 +217,13 @@ internal sealed class Blood(Mod mod) {
     if (rigNet) {
       if (nose && S.PlayerBleeding.Value && rigNet != BoneLib.Player.RigManager &&
           rigNet.avatar && rigNet.health && rigNet.health.alive) {
-        ProjectileHook.Shot ps = ProjectileHook.Match(attack);
-        Collider cn = ps != null && ps.Collider ? ps.Collider : attack.collider;
-        if (!cn || cn.GetComponentInParent<RigManager>() != rigNet)
-          cn = ResolvePlayerCollider(rigNet, puppet, muscleIndex, attack.origin);
-        if (cn && cn.GetComponentInParent<RigManager>() == rigNet) {
-          Vector3 pn = cn.ClosestPoint(attack.origin);
-          if (Finite(pn)) TryPlayerNosebleed(rigNet, cn, pn, CustomColor(), Time.time);
+        ProjectileHook.Shot playerShot = ProjectileHook.Match(attack);
+        Collider noseCollider = playerShot != null && playerShot.Collider ? playerShot.Collider : attack.collider;
+        if (!noseCollider || noseCollider.GetComponentInParent<RigManager>() != rigNet)
+          noseCollider = ResolvePlayerCollider(rigNet, puppet, muscleIndex, attack.origin);
+        if (noseCollider && noseCollider.GetComponentInParent<RigManager>() == rigNet) {
+          Vector3 nosePoint = noseCollider.ClosestPoint(attack.origin);
+          if (Finite(nosePoint)) TryPlayerNosebleed(rigNet, noseCollider, nosePoint, CustomColor(), Time.time);
         }
       }
       return;
@@ -494,14 +494,14 @@ internal sealed class Blood(Mod mod) {
     Vector3 side = Vector3.Cross(dir, Mathf.Abs(dir.y) < 0.9f ? Vector3.up : Vector3.right).normalized;
     Vector3 up = Vector3.Cross(dir, side);
     float spread = Mathf.Tan(Settings.V(S.SpraySpread, 2f, 35f, 18f) * Mathf.Deg2Rad);
-    int wound = mod.WoundParticles.Enabled
+    int available = mod.WoundParticles.Enabled
         ? mod.WoundParticles.Available
         : Mathf.Clamp(S.Drops.Value, 16, 256) - drops.Count;
-    int qualified = burst.Take(S.SprayDrops.Value, S.SprayExtraDrops.Value, wound);
-    if (qualified == 0) { SprayNote("no additional droplet budget"); return; }
-    int floorDrops = Mathf.Clamp(Mathf.RoundToInt(qualified *
-        Settings.V(S.SprayFloorShare, 0f, 1f, 0.5f)), 0, qualified);
-    for (int i = 0; i < qualified; i++) {
+    int added = burst.Take(S.SprayDrops.Value, S.SprayExtraDrops.Value, available);
+    if (added == 0) { SprayNote("no additional droplet budget"); return; }
+    int floorDrops = Mathf.Clamp(Mathf.RoundToInt(added *
+        Settings.V(S.SprayFloorShare, 0f, 1f, 0.5f)), 0, added);
+    for (int i = 0; i < added; i++) {
       Vector2 ring = Random.insideUnitCircle * spread;
       Vector3 velocity = (dir + side * ring.x + up * ring.y).normalized *
           Settings.V(S.SpraySpeed, 1f, 8f, 4f) * Random.Range(0.65f, 1.15f);
@@ -511,7 +511,7 @@ internal sealed class Blood(Mod mod) {
       }
       Emit(ray.point + dir * 0.004f, color, velocity, collider.attachedRigidbody);
     }
-    SprayNote($"exit hit {burst.Qualified}; added={qualified}; burst total={burst.Emitted}; source={collider.name}");
+    SprayNote($"exit hit {burst.Qualified}; added={added}; burst total={burst.Emitted}; source={collider.name}");
   }
 
   private static bool Finite(Vector3 v) =>
@@ -772,7 +772,7 @@ internal sealed class Blood(Mod mod) {
           int count = Physics.RaycastNonAlloc(d.Position, delta.normalized,
               rayHits, delta.magnitude, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
           float nearest = float.MaxValue;
-          RaycastHit hit2 = default;
+          RaycastHit nearestHit = default;
           bool any = false;
           for (int n = 0; n < count; n++) {
             RaycastHit h = rayHits[n];
@@ -781,12 +781,12 @@ internal sealed class Blood(Mod mod) {
             // Gun / InteractableHost hits are handled in Deposit (stamp but never pool).
             if (h.collider.GetComponentInParent<PuppetMaster>()
                 || h.collider.GetComponentInParent<RigManager>()) continue;
-            nearest = h.distance; hit2 = h; any = true;
+            nearest = h.distance; nearestHit = h; any = true;
           }
           if (any) {
-            mod.Sounds.Impact(hit2.point, d.Velocity.magnitude);
-            Stain parent = Deposit(hit2, d.Color, d.Velocity.magnitude, d.Velocity);
-            SurfaceTrail(hit2, d.Color, d.Velocity, parent);
+            mod.Sounds.Impact(nearestHit.point, d.Velocity.magnitude);
+            Stain parent = Deposit(nearestHit, d.Color, d.Velocity.magnitude, d.Velocity);
+            SurfaceTrail(nearestHit, d.Color, d.Velocity, parent);
             hit = true;
           }
         }
@@ -853,8 +853,7 @@ internal sealed class Blood(Mod mod) {
         p.TrailReveal = TrailGrowth(p.TrailReveal, sourceGrowth, deltaTime);
       }
       float diameter = p.Radius * 2.5f * (p.TrailMark ? p.TrailReveal : 1f);
-      float perpendicularDiameter = diameter;
-      p.Go.transform.localScale = new Vector3(diameter, perpendicularDiameter, 1f);
+      p.Go.transform.localScale = new Vector3(diameter, diameter, 1f);
       float alpha = Mathf.Clamp01((life - age) / Mathf.Min(10f, life * 0.2f));
       float wet = Mathf.Clamp01(age / Settings.V(S.DryTime, 5f, 300f, 60f));
       Color c = Tint(p.Color, wet, Settings.V(S.Opacity, 0.1f, 1f, 1f) * alpha);
@@ -970,10 +969,10 @@ internal sealed class Blood(Mod mod) {
     TrimStains(markRadius > 0,
         (markRadius > 0 ? Mathf.Clamp(S.SplashStains.Value, 32, 1024)
         : Mathf.Clamp(S.Stains.Value, 20, 400)) - 1);
-    float radius0 = markRadius > 0 ? markRadius : smallSurface ? 0.008f
+    float reservedRadius = markRadius > 0 ? markRadius : smallSurface ? 0.008f
         : Settings.V(S.PoolRadius, 0.05f, 1f, 0.35f) * surfaceScale;
     if (markRadius > 0) growth = Mathf.PI * markRadius * markRadius;
-    if (smallSurface) growth = Mathf.Min(growth, Mathf.PI * radius0 * radius0);
+    if (smallSurface) growth = Mathf.Min(growth, Mathf.PI * reservedRadius * reservedRadius);
     // Keep soak-level shape variety and prevent overlapping quads from shimmering.
     int occupied = 0;
     Stain nearest = null;
@@ -985,7 +984,7 @@ internal sealed class Blood(Mod mod) {
       if (Vector3.Dot(SurfaceNormal(p), hit.normal) < 0.995f) continue;
       Vector3 delta = p.Surface.transform.TransformPoint(p.LocalPoint) - hit.point;
       if (Mathf.Abs(Vector3.Dot(delta, hit.normal)) > 0.0002f) continue;
-      float reserved = radius0 + p.ReservedRadius;
+      float reserved = reservedRadius + p.ReservedRadius;
       if (delta.sqrMagnitude > reserved * reserved * 1.15f * 1.15f) continue;
       occupied |= 1 << p.Layer;
       if (delta.sqrMagnitude < nearestDistance) { nearest = p; nearestDistance = delta.sqrMagnitude; }
@@ -1007,11 +1006,11 @@ internal sealed class Blood(Mod mod) {
         * Quaternion.Euler(0, 0, Random.Range(0, 360));
     Transform surface = hit.collider.transform;
     Stain stain = new() { TrailMark = markRadius > 0, SmallSurface = smallSurface,
-      Shape = Random.Range(0, 8), Layer = layer, ReservedRadius = radius0, Color = color, Go = go, Surface = hit.collider,
+      Shape = Random.Range(0, 8), Layer = layer, ReservedRadius = reservedRadius, Color = color, Go = go, Surface = hit.collider,
       LocalPoint = surface.InverseTransformPoint(hit.point),
       LocalNormal = surface.localToWorldMatrix.transpose.MultiplyVector(hit.normal).normalized,
       LocalTangent = surface.InverseTransformVector(go.transform.up),
-      Area = growth, Radius = markRadius > 0 ? markRadius : Mathf.Min(radius0, 0.008f * impact),
+      Area = growth, Radius = markRadius > 0 ? markRadius : Mathf.Min(reservedRadius, 0.008f * impact),
       Created = Time.time, Last = Time.time,
       Renderer = go.GetComponent<Renderer>() };
     stains.Add(stain);
