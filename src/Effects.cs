@@ -280,7 +280,7 @@ sealed class SoundEffects
     {
         // Two close high tones (2800/2837 Hz) that beat against each other.
         const int sampleRate = 24000;
-        var data = new float[24000];
+        var data = new float[sampleRate];
         for (int i = 0; i < data.Length; i++)
         {
             double t = (double)i / sampleRate;

@@ -288,7 +288,7 @@ internal sealed class BoneBreaking
         if (kind == BoneInjury.Limb && Overlaps(owner!, upperBody, lowerBody)) return;
         candidate = new Candidate
         {
-            Owner = owner, Upper = rightUpper ? rightMuscle : leftMuscle, Lower = rightUpper ? leftMuscle : rightMuscle,
+            Owner = owner, Upper = upper, Lower = lower,
             Joint = joint, Kind = kind, Health = health,
             UpperBody = upperBody, LowerBody = lowerBody,
             LowerLeft = rightUpper, Warmup = Time.unscaledTime + 0.35f,
@@ -401,28 +401,28 @@ internal sealed class BoneBreaking
         }
         broken.Add(limb);
 
-        foreach (var saved in c.Owner.muscles)
+        foreach (var muscle in c.Owner.muscles)
         {
             if (c.Kind == BoneInjury.Neck) break;
-            if (saved?.props == null) continue;
-            var group = saved.props.group;
+            if (muscle?.props == null) continue;
+            var group = muscle.props.group;
             bool upperIsArm = c.Upper.props.group == MuscleGroup.Arm;
             if (c.Kind == BoneInjury.Limb &&
                 !(upperIsArm ? group is MuscleGroup.Arm or MuscleGroup.Hand
                              : group is MuscleGroup.Leg or MuscleGroup.Foot))
                 continue;
-            if (c.Kind == BoneInjury.Limb && !DescendsFrom(saved, c.UpperBody, c.Owner)) continue;
-            var muscleJoint = saved.marrowBody?._rigidbody?.GetComponent<ConfigurableJoint>();
+            if (c.Kind == BoneInjury.Limb && !DescendsFrom(muscle, c.UpperBody, c.Owner)) continue;
+            var muscleJoint = muscle.marrowBody?._rigidbody?.GetComponent<ConfigurableJoint>();
             if (muscleJoint == null) continue;
-            var oldProps = saved.props;
+            var oldProps = muscle.props;
             var neverMove = new Il2CppSLZ.Marrow.PuppetMasta.Muscle.Props(
                 1f, 0f, 0f, oldProps.mapPosition, oldProps.group);
             neverMove.ignoredMuscleIndexs = oldProps.ignoredMuscleIndexs;
             var entry = new SavedMuscle
             {
-                Muscle = saved, Original = oldProps,
+                Muscle = muscle, Original = oldProps,
                 Disabled = neverMove,
-                State = saved.state, Joint = muscleJoint,
+                State = muscle.state, Joint = muscleJoint,
                 X = muscleJoint.xDrive, Y = muscleJoint.yDrive, Z = muscleJoint.zDrive,
                 AngularX = muscleJoint.angularXDrive,
                 AngularYZ = muscleJoint.angularYZDrive, Slerp = muscleJoint.slerpDrive

@@ -27,7 +27,7 @@ internal static partial class RecordedBreaks
             int offset = i * 4;
             short left = (short)(bytes[offset] | (bytes[offset + 1] << 8));
             short right = (short)(bytes[offset + 2] | (bytes[offset + 3] << 8));
-            output[i] = ((left + right) / 65536f);
+            output[i] = (left + right) / 65536f;
         }
         return output;
     }
